@@ -204,9 +204,8 @@ namespace EthernetPacketGenerator {
                 // The first difference between intervals needs three packets, so with two or fewer
                 // the sum is still zero.
                 if (m_iPacketsReceived > 2) {
-                    // The sum holds N - 2 differences but is divided by N - 1, so a change to
-                    // either count changes the reported value.
-                    return m_dMPPDVSum / (m_iPacketsReceived - 1);
+                    // N packets give N - 2 differences between successive intervals.
+                    return m_dMPPDVSum / (m_iPacketsReceived - 2);
                 }
                 else {
                     return 0d;

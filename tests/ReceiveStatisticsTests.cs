@@ -42,5 +42,12 @@ namespace EthernetPacketGenerator.Tests
             ReceiveStatistics withoutNominal = Arrivals(null, 0, 1, 10, 2, 22, 3);
             Assert.Equal(0, withoutNominal.MAPDV);
         }
+
+        [Fact]
+        public void MppdvIsTheMeanOfTheIntervalDifferences()
+        {
+            // Intervals of 10 and 12 ms give one difference of 2 ms.
+            Assert.Equal(2, Arrivals(null, 0, 1, 10, 2, 22, 3).MPPDV, 0.01);
+        }
     }
 }
