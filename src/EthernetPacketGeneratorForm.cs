@@ -987,10 +987,7 @@ namespace EthernetPacketGenerator
 
                         if (!chkReceiveFromAnyIpAddress.Checked)
                         {
-                            // Unlike the send path, this text is not trimmed. TryParse in
-                            // validation ran on the trimmed text, so surrounding spaces can pass
-                            // validation and then make this Parse throw.
-                            ipAddress = IPAddress.Parse(txtSourceIp.Text);
+                            ipAddress = IPAddress.Parse(txtSourceIp.Text.Trim());
                         }
                         int intSourcePort = (int)nudSourcePort.Value;
 

@@ -112,5 +112,17 @@ namespace EthernetPacketGenerator.Tests
             Select("sendingTabPage");
             Assert.Equal("sendingTabPage", Find<TabControl>("mainTabControl").SelectedTab.Name);
         }
+
+        [Fact]
+        public void SourceIpWithSpacesStartsReceiving()
+        {
+            PrepareLoopbackReceive();
+            Find<CheckBox>("chkReceiveFromAnyIpAddress").Checked = false;
+            Find<TextBox>("txtSourceIp").Text = " 127.0.0.1 ";
+            Click("receiveStartStopButton");
+
+            Assert.Equal("Stop", Find<Button>("receiveStartStopButton").Text);
+            Click("receiveStartStopButton");
+        }
     }
 }
