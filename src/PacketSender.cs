@@ -54,8 +54,8 @@ namespace EthernetPacketGenerator {
         public int Port { get; private set; }
 
         /// <summary>
-        /// The size, in bytes, of the Ethernet frame of the packet being sent. This includes the
-        /// Ethernet header and CRC, and the payload portion.
+        /// The size, in bytes, of the IP packet being sent. This includes the IP and UDP headers,
+        /// and the payload portion.
         /// </summary>
         public int PacketSize { get; private set; }
 
@@ -115,7 +115,7 @@ namespace EthernetPacketGenerator {
         /// <c>0</c> to <c>65535</c>).
         /// </param>
         /// <param name="packetSize">
-        /// A <see cref="int"/> specifying the Ethernet frame size of the packet to send, in bytes.
+        /// A <see cref="int"/> specifying the IP packet size of the packet to send, in bytes.
         /// </param>
         /// <param name="delay">
         /// A <see cref="decimal"/> specifying the average delay, in ms, between packets sent, not
@@ -140,6 +140,9 @@ namespace EthernetPacketGenerator {
 
                         // Send the packets
                         m_bContinue = true;
+                        // Mark the finished event as unset before the thread starts, so a wait
+                        // straight after Start lasts until this run has ended.
+                        m_mreFinished.Reset();
                         // Set before the thread starts, so a second Start at once sees the sender
                         // as running.
                         Running = true;
@@ -172,9 +175,6 @@ namespace EthernetPacketGenerator {
             // Any failure, such as a bind or send error or a packet size below 28, is swallowed,
             // so the thread just ends.
             try {
-                // Mark the finished event as unset
-                m_mreFinished.Reset();
-
                 // Reset the counters
                 StartTime = HighResolutionClock.Now;
                 // Counters in the packets start at one per run, matching the receiver's start from
@@ -184,27 +184,27 @@ namespace EthernetPacketGenerator {
                 // Create the socket
                 Socket udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-                // Bind the socket to the first IPv4 address of the output interface
-                UnicastIPAddressInformationCollection uacAddrCollection = OutputInterface.GetIPProperties().UnicastAddresses;
-                // Only the first IPv4 address is used; with none the socket is not bound here and
-                // the system picks the source address.
-                foreach (UnicastIPAddressInformation addrInfo in uacAddrCollection) {
-                    IPAddress addr = addrInfo.Address;
-                    if (addr.AddressFamily == AddressFamily.InterNetwork) {
-                        // Found an IPv4 address - bind to it
-                        udpSocket.Bind(new IPEndPoint(addrInfo.Address, 0));
-                        break;
-                    }
-                }
-
-                // Allocate a buffer with the correct packet size
-                byte[] packet = new byte[PacketSize - 28];
-
-                // Work out the destination address
-                IPEndPoint ipDestination = new IPEndPoint(IPAddress, Port);
-
                 // Send the specified packets
                 try {
+                    // Bind the socket to the first IPv4 address of the output interface
+                    UnicastIPAddressInformationCollection uacAddrCollection = OutputInterface.GetIPProperties().UnicastAddresses;
+                    // Only the first IPv4 address is used; with none the socket is not bound here and
+                    // the system picks the source address.
+                    foreach (UnicastIPAddressInformation addrInfo in uacAddrCollection) {
+                        IPAddress addr = addrInfo.Address;
+                        if (addr.AddressFamily == AddressFamily.InterNetwork) {
+                            // Found an IPv4 address - bind to it
+                            udpSocket.Bind(new IPEndPoint(addrInfo.Address, 0));
+                            break;
+                        }
+                    }
+
+                    // Allocate a buffer with the correct packet size
+                    byte[] packet = new byte[PacketSize - 28];
+
+                    // Work out the destination address
+                    IPEndPoint ipDestination = new IPEndPoint(IPAddress, Port);
+
                     // Record the beginning of the test
                     ulong iTicksPerMillisecond = TimerFrequency / 1000;
                     // For example a 10 kHz counter gives 10 ticks per ms, so a 2.5 ms delay is 25
@@ -244,8 +244,8 @@ namespace EthernetPacketGenerator {
                     }
                 }
                 finally {
-                    // Runs on a normal stop and on a send failure alike, so Stopped always fires
-                    // and the wait handle is always set once the loop has begun.
+                    // Runs on a normal stop and on a bind, size or send failure alike, so Stopped
+                    // always fires and the wait handle is always set once the socket exists.
                     udpSocket.Close();
                     Running = false;
                     if (Stopped != null) {

@@ -46,6 +46,7 @@ namespace EthernetPacketGenerator.Tests
             try
             {
                 sender.Start(Loopback, IPAddress.Loopback, port, 100, 2m);
+                Assert.False(sender.WaitHandle.WaitOne(0));
                 Thread.Sleep(300);
                 sender.Stop();
                 Assert.True(sender.WaitHandle.WaitOne(2000));
@@ -64,6 +65,21 @@ namespace EthernetPacketGenerator.Tests
             Assert.Equal(sender.PacketsSent * 100, statistics.BytesReceived);
             Assert.Equal(0UL, statistics.LostPacketCount);
             Assert.Equal(0UL, statistics.OutOfOrderCount);
+        }
+
+        [Fact]
+        public void SenderThatFailsToStartEndsItsRun()
+        {
+            PacketSender sender = new PacketSender();
+            bool stopped = false;
+            sender.Stopped += (s, e) => stopped = true;
+
+            // Below the 28 bytes of IP and UDP headers.
+            sender.Start(Loopback, IPAddress.Loopback, FreeUdpPort(), 20, 2m);
+
+            Assert.True(sender.WaitHandle.WaitOne(2000));
+            Assert.True(stopped);
+            Assert.False(sender.Running);
         }
 
         [Fact]
