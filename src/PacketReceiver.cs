@@ -365,7 +365,7 @@ namespace EthernetPacketGenerator {
         /// <summary>
         /// A <see cref="ReceiveStatistics"/> object containing the receive statistics.
         /// </summary>
-        private ReceiveStatistics m_rsReceiveStatistics;
+        private ReceiveStatistics m_rsReceiveStatistics = new ReceiveStatistics((double?)null);
 
         /// <summary>
         /// A flag specifying whether we should restrict our receipt of packets to those with a
@@ -446,7 +446,8 @@ namespace EthernetPacketGenerator {
                             // rethrow the exception
                             Running = false;
                             // Running is cleared first so a later Start can try again; a socket
-                            // created before the failure stays assigned.
+                            // created before the failure is closed and cleared by Stop.
+                            Stop();
                             throw;
                         }
                     }
@@ -461,7 +462,10 @@ namespace EthernetPacketGenerator {
             lock (m_oLockObject) {
                 // Closing the socket ends the pending receive, whose completion then finds Running
                 // false and does not queue another.
-                m_sockListenSocket.Close();
+                // Before any Start, or after an earlier Stop, there is no socket to close.
+                if (m_sockListenSocket != null) {
+                    m_sockListenSocket.Close();
+                }
                 m_sockListenSocket = null;
                 Running = false;
             }
@@ -496,17 +500,19 @@ namespace EthernetPacketGenerator {
                     // Stop has closed or cleared.
                     if (m_sockListenSocket != null && Running) {
                         // False means it finished at once and no Completed event will fire, so it
-                        // is processed here.
+                        // is handed on here.
                         bool bPending = m_sockListenSocket.ReceiveFromAsync(sockArgs);
                         if (!bPending) {
-                            // Runs inside the lock and queues the next receive from here, so a run
-                            // of quick completions nests these calls.
-                            ProcessReceive(sockArgs);
+                            // Handed to the thread pool as a completion would be, so a run of quick
+                            // completions does not nest these calls or run them inside the lock.
+                            ThreadPool.QueueUserWorkItem(delegate { SocketAsyncReceive_Completed(this, sockArgs); });
                         }
                     }
                 }
             }
             catch (Exception) {
+                // No receive could be queued, so the receiver stops rather than seem to run.
+                Stop();
             }
         }
 
@@ -518,12 +524,13 @@ namespace EthernetPacketGenerator {
         /// operation, including any data received.
         /// </param>
         private void SocketAsyncReceive_Completed(object sender, SocketAsyncEventArgs e) {
-            // Errors are swallowed on the completion thread, so a failure there stops receiving
-            // without any report.
+            // A failure on the completion thread queues no further receive, so the receiver is
+            // stopped, and Running shows it.
             try {
                 ProcessReceive(e);
             }
             catch (Exception) {
+                Stop();
             }
         }
 

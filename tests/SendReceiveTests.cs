@@ -56,6 +56,7 @@ namespace EthernetPacketGenerator.Tests
             {
                 receiver.Stop();
             }
+            receiver.Stop();
 
             ReceiveStatistics statistics = receiver.GetReceiveStatistics();
             Assert.True(stopped);
