@@ -890,13 +890,14 @@ namespace EthernetPacketGenerator
 
         /// <summary>
         /// Stopped is not throttled, unlike the per-packet events, because it must always reach the
-        /// UI to restore the Send controls.
+        /// UI to restore the Send controls. It is posted without waiting, so the sender's thread
+        /// can end while the UI thread waits for it in a new Start.
         /// </summary>
         private void PacketSender_Stopped(object sender, StoppedEventArgs args)
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new MethodInvoker(OnSenderStopped));
+                this.BeginInvoke(new MethodInvoker(OnSenderStopped));
                 return;
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using EthernetPacketGenerator;
 using Xunit;
@@ -95,6 +96,21 @@ namespace EthernetPacketGenerator.Tests
 
             Assert.Equal("Start", Find<Button>("sendStartStopButton").Text);
             Assert.True(Find<TextBox>("txtTargetIp").Enabled);
+        }
+
+        [Fact]
+        public void SenderFinishesStoppingBeforeTheFormHandlesIt()
+        {
+            Find<TextBox>("txtTargetIp").Text = "127.0.0.1";
+            Find<NumericUpDown>("nudTargetPort").Value = SendReceiveTests.FreeUdpPort();
+            Click("sendStartStopButton");
+            // Stop, with no message handled after it, as when a second click is already queued.
+            Find<Button>("sendStartStopButton").PerformClick();
+
+            PacketSender sender = (PacketSender)typeof(EthernetPacketGeneratorForm).GetField("m_jsSender", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_form);
+            Assert.True(sender.WaitHandle.WaitOne(2000));
+            Application.DoEvents();
+            Assert.Equal("Start", Find<Button>("sendStartStopButton").Text);
         }
 
         [Fact]
