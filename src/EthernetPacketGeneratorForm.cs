@@ -1351,9 +1351,9 @@ namespace EthernetPacketGenerator
             //  sec       delay                 delay
 
             decimal packetsPerSecond = 1000 / nudInterpacketDelay.Value;
-            decimal bitsPerSecond = packetsPerSecond * nudFullPacketSize.Value;
+            decimal bytesPerSecond = packetsPerSecond * nudFullPacketSize.Value;
 
-            DisplayBitrate(bitsPerSecond, outgoingBitrateTextbox, outgoingBitrateUnitsLabel);
+            DisplayBitrate(bytesPerSecond, outgoingBitrateTextbox, outgoingBitrateUnitsLabel);
 
             // get the properties of the network interface
             NetworkInterfaceListItem selectedItem = outputDeviceBox.SelectedItem as NetworkInterfaceListItem;
@@ -1384,9 +1384,9 @@ namespace EthernetPacketGenerator
                         bytesPerPacketOnLan += 14 + ((int)nudFullPacketSize.Value - (fragments * mtu));
                     }
 
-                    decimal bitsPerSecondOnLan = packetsPerSecond * bytesPerPacketOnLan;
+                    decimal bytesPerSecondOnLan = packetsPerSecond * bytesPerPacketOnLan;
 
-                    DisplayBitrate(bitsPerSecondOnLan, outgoingEthernetBitrateTextbox, outgoingEthernetBitrateLabel);
+                    DisplayBitrate(bytesPerSecondOnLan, outgoingEthernetBitrateTextbox, outgoingEthernetBitrateLabel);
                 }
             }
         }
