@@ -97,7 +97,7 @@ namespace EthernetPacketGenerator
             this.label7 = new System.Windows.Forms.Label();
             this.nudNominalArrivalTime = new System.Windows.Forms.NumericUpDown();
             this.receiveStartStopButton = new System.Windows.Forms.Button();
-            this.nudSourcePort = new System.Windows.Forms.NumericUpDown();
+            this.nudListenPort = new System.Windows.Forms.NumericUpDown();
             this.label8 = new System.Windows.Forms.Label();
             this.txtSourceIp = new System.Windows.Forms.TextBox();
             this.label9 = new System.Windows.Forms.Label();
@@ -118,7 +118,7 @@ namespace EthernetPacketGenerator
             ((System.ComponentModel.ISupportInitialize)(this.nudFullPacketSize)).BeginInit();
             this.receivingTabPage.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.nudNominalArrivalTime)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(this.nudSourcePort)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.nudListenPort)).BeginInit();
             this.aboutTabPage.SuspendLayout();
             this.statusStrip.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.errorProvider)).BeginInit();
@@ -395,7 +395,7 @@ namespace EthernetPacketGenerator
             this.receivingTabPage.Controls.Add(this.label7);
             this.receivingTabPage.Controls.Add(this.nudNominalArrivalTime);
             this.receivingTabPage.Controls.Add(this.receiveStartStopButton);
-            this.receivingTabPage.Controls.Add(this.nudSourcePort);
+            this.receivingTabPage.Controls.Add(this.nudListenPort);
             this.receivingTabPage.Controls.Add(this.label8);
             this.receivingTabPage.Controls.Add(this.txtSourceIp);
             this.receivingTabPage.Controls.Add(this.label9);
@@ -633,15 +633,15 @@ namespace EthernetPacketGenerator
             this.receiveStartStopButton.UseVisualStyleBackColor = true;
             this.receiveStartStopButton.Click += new System.EventHandler(this.receiveStartStopButton_Click);
             // 
-            // nudSourcePort
+            // nudListenPort
             // 
-            this.nudSourcePort.Location = new System.Drawing.Point(210, 60);
-            this.nudSourcePort.Maximum = new decimal(new int[] { 65535, 0, 0, 0 });
-            this.nudSourcePort.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
-            this.nudSourcePort.Name = "nudSourcePort";
-            this.nudSourcePort.Size = new System.Drawing.Size(126, 20);
-            this.nudSourcePort.TabIndex = 21;
-            this.nudSourcePort.Value = new decimal(new int[] { 7050, 0, 0, 0 });
+            this.nudListenPort.Location = new System.Drawing.Point(210, 60);
+            this.nudListenPort.Maximum = new decimal(new int[] { 65535, 0, 0, 0 });
+            this.nudListenPort.Minimum = new decimal(new int[] { 1, 0, 0, 0 });
+            this.nudListenPort.Name = "nudListenPort";
+            this.nudListenPort.Size = new System.Drawing.Size(126, 20);
+            this.nudListenPort.TabIndex = 21;
+            this.nudListenPort.Value = new decimal(new int[] { 7050, 0, 0, 0 });
             // 
             // label8
             // 
@@ -788,7 +788,7 @@ namespace EthernetPacketGenerator
             this.receivingTabPage.ResumeLayout(false);
             this.receivingTabPage.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.nudNominalArrivalTime)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(this.nudSourcePort)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.nudListenPort)).EndInit();
             this.aboutTabPage.ResumeLayout(false);
             this.statusStrip.ResumeLayout(false);
             this.statusStrip.PerformLayout();
@@ -812,7 +812,7 @@ namespace EthernetPacketGenerator
         private System.Windows.Forms.TextBox txtTargetIp;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.TabPage receivingTabPage;
-        private System.Windows.Forms.NumericUpDown nudSourcePort;
+        private System.Windows.Forms.NumericUpDown nudListenPort;
         private System.Windows.Forms.Label label8;
         private System.Windows.Forms.TextBox txtSourceIp;
         private System.Windows.Forms.Label label9;
@@ -983,14 +983,14 @@ namespace EthernetPacketGenerator
                         // clear the status labels
                         ResetStatusLabels();
 
-                        // determine the source port
+                        // determine the source IP address
                         IPAddress ipAddress = IPAddress.Any;
 
                         if (!chkReceiveFromAnyIpAddress.Checked)
                         {
                             ipAddress = IPAddress.Parse(txtSourceIp.Text.Trim());
                         }
-                        int intSourcePort = (int)nudSourcePort.Value;
+                        int intListenPort = (int)nudListenPort.Value;
 
                         // Null means the nominal interval is unknown, and DisplayStatistics then
                         // shows MAPDV as "unknown".
@@ -1001,7 +1001,7 @@ namespace EthernetPacketGenerator
                         }
 
                         // start it up
-                        m_jsReceiver.Start(((NetworkInterfaceListItem)receivingIpAddressBox.SelectedItem).IPAddress, ipAddress, intSourcePort, dblNomArrTime);
+                        m_jsReceiver.Start(((NetworkInterfaceListItem)receivingIpAddressBox.SelectedItem).IPAddress, ipAddress, intListenPort, dblNomArrTime);
                     }
                 }
 

@@ -67,7 +67,7 @@ namespace EthernetPacketGenerator.Tests
             Select("receivingTabPage");
             ComboBox listen = Find<ComboBox>("receivingIpAddressBox");
             listen.SelectedIndex = listen.Items.Add(new NetworkInterfaceListItem(SendReceiveTests.Loopback, IPAddress.Loopback));
-            Find<NumericUpDown>("nudSourcePort").Value = SendReceiveTests.FreeUdpPort();
+            Find<NumericUpDown>("nudListenPort").Value = SendReceiveTests.FreeUdpPort();
         }
 
         [Fact]
