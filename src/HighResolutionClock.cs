@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -89,7 +88,6 @@ namespace EthernetPacketGenerator {
             // Restored in the finally block below, so the priority change lasts only while the
             // offset and resolution are sampled.
             Thread.CurrentThread.Priority = ThreadPriority.AboveNormal;
-            Process.GetCurrentProcess();
 
             try {
                 // Compute the delta between the system time base and the high resolution time
