@@ -131,7 +131,7 @@ namespace EthernetPacketGenerator {
         public static float TicksToMilliseconds(long ticks) {
             // DateTime ticks are 100 ns, so 10,000 ticks make 1 ms; for example 25,000 ticks give
             // 2.5 ms.
-            return ticks / 10000f;
+            return ticks / (float)TimeSpan.TicksPerMillisecond;
         }
 
         /// <summary>
